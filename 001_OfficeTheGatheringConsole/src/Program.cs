@@ -19,7 +19,7 @@ internal class Program
 
         new Cloud.Dralenex.Shared.Shared.Helpers.NLogBuilder()
             .WithApplicationName("OfficeTheGathering.Console")
-            .WithSentry("<sentry-dsn>", LogLevel.Info, true)
+            .WithSentry(configuration["Sentry:Dsn"] ?? "", string.IsNullOrEmpty(configuration["Sentry:Dsn"]) ? LogLevel.Off : LogLevel.Info, true)
             .Build(null);
 
         var logger = LogManager.GetCurrentClassLogger();

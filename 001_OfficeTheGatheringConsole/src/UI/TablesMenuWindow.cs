@@ -22,7 +22,7 @@ internal static class TablesMenuWindow
                 new("Indietro", () => { }),
             ];
 
-            MenuItem? selected = MenuScreen.Show(app, items, title: "Office The Gathering > Gestione tabelle");
+            MenuItem? selected = MenuScreen.Show(app, items, breadcrumb: "Office The Gathering > Gestione tabelle");
 
             // A null selection, when the menu is dismissed, and the "Indietro" label both end the
             // loop. The exit test compares the label text, so renaming that item turns it into a
@@ -41,8 +41,8 @@ internal static class TablesMenuWindow
         TableManagementWindow<MessageType>.Show(
             app,
             title: "Message Types",
-            keyOf: o => o.Id,
-            displayOf: o => o.DisplayName,
+            id: o => o.Id,
+            displayName: o => o.DisplayName,
             columns:
             [
                 ("Nome", o => o.DisplayName),
@@ -53,7 +53,7 @@ internal static class TablesMenuWindow
                 ("Energia", o => o.Stamina),
                 ("Quantità", o => o.Quantity),
             ],
-            editors:
+            fields:
             [
                 new FieldEditor<MessageType>("Nome", o => o.DisplayName, (o, v) => o.DisplayName = v),
                 new FieldEditor<MessageType>("Esperienza", o => o.Experience.ToString(), (o, v) => o.Experience = int.Parse(v)),
@@ -82,8 +82,8 @@ internal static class TablesMenuWindow
         TableManagementWindow<PerkType>.Show(
             app,
             title: "Perk Types",
-            keyOf: o => o.Id,
-            displayOf: o => o.DisplayName,
+            id: o => o.Id,
+            displayName: o => o.DisplayName,
             columns:
             [
                 ("Nome", o => o.DisplayName),
@@ -95,13 +95,13 @@ internal static class TablesMenuWindow
                 ("Successo %", o => o.SuccessChance),
                 ("Effetti", o => o.EffectsSummary),
             ],
-            editors:
+            fields:
             [
                 new FieldEditor<PerkType>("Nome", o => o.DisplayName, (o, v) => o.DisplayName = v),
                 new FieldEditor<PerkType>("Descrizione", o => o.Description, (o, v) => o.Description = v),
                 new FieldEditor<PerkType>("Costo", o => o.Cost.ToString(), (o, v) => o.Cost = int.Parse(v)),
                 new FieldEditor<PerkType>("Quantità", o => o.Quantity.ToString(), (o, v) => o.Quantity = int.Parse(v)),
-                new FieldEditor<PerkType>("Azione sulla coda", o => ActionOnQueueLabels[o.ActionOnQueue], (o, v) => o.ActionOnQueue = Array.IndexOf(ActionOnQueueLabels, v), choices: ActionOnQueueLabels),
+                new FieldEditor<PerkType>("Azione sulla coda", o => ActionOnQueueLabels[o.ActionOnQueue], (o, v) => o.ActionOnQueue = Array.IndexOf(ActionOnQueueLabels, v), Choices: ActionOnQueueLabels),
                 new FieldEditor<PerkType>("Ritardo (turni)", o => o.DelayOnQueue.ToString(), (o, v) => o.DelayOnQueue = int.Parse(v)),
                 new FieldEditor<PerkType>("Moltiplicatore effetti", o => o.EffectsMultiplier.ToString(), (o, v) => o.EffectsMultiplier = int.Parse(v)),
                 new FieldEditor<PerkType>("Probabilità di successo (%)", o => o.SuccessChance.ToString(), (o, v) => o.SuccessChance = int.Parse(v)),
@@ -125,15 +125,15 @@ internal static class TablesMenuWindow
         TableManagementWindow<Setting>.Show(
             app,
             title: "Impostazioni",
-            keyOf: o => o.Id,
-            displayOf: o => o.Key,
+            id: o => o.Id,
+            displayName: o => o.Key,
             columns:
             [
                 ("Chiave", o => o.Key),
                 ("Valore", o => o.StoredValue ?? string.Empty),
                 ("Scadenza", o => o.Expiration?.ToString(ExpirationFormat) ?? string.Empty),
             ],
-            editors:
+            fields:
             [
                 new FieldEditor<Setting>("Chiave", o => o.Key, (o, v) => o.Key = v),
                 new FieldEditor<Setting>("Valore", o => o.StoredValue, (o, v) => o.StoredValue = v),

@@ -1,5 +1,7 @@
 using OfficeTheGathering.Client;
-using Terminal.Gui;
+using Terminal.Gui.Input;
+using Terminal.Gui.ViewBase;
+using Terminal.Gui.Views;
 
 namespace OfficeTheGathering.Console.UI;
 
@@ -30,7 +32,7 @@ internal static class WelcomeScreen
 			Width = AsciiArt.Width,
 			Height = AsciiArt.Height,
 			TextAlignment = Alignment.Center,
-			Text = AsciiArt.Logo,				
+			Text = AsciiArt.Banner,				
 		};
 
         window.Add(logo);
