@@ -82,8 +82,11 @@ internal static class NewGameWindow
         var created = false;
 
         var createButton = new Button { Text = "Crea", IsDefault = true };
-        createButton.Accepting += (_, _) =>
+        createButton.Accepting += (_, e) =>
         {
+            // Handled keeps the dialog from closing itself on any button; only RequestStop below
+            // closes it, so a failed check leaves it open.
+            e.Handled = true;
             // The name check happens before any call to the server, so an empty name never reaches
             // it.
             if (string.IsNullOrWhiteSpace(nameField.Text))

@@ -230,8 +230,11 @@ internal sealed class TableManagementWindow<T> where T : class, new()
 
         var saved = false;
         var okButton = new Button { Text = "OK", IsDefault = true };
-        okButton.Accepting += (_, _) =>
+        okButton.Accepting += (_, e) =>
         {
+            // Handled keeps the dialog from closing itself on any button; only RequestStop below
+            // closes it, so an invalid value or a failed save leaves it open.
+            e.Handled = true;
             // Fields are written into the item one at a time, in order. The first one that fails
             // stops the loop, but any earlier fields are already changed on the item. On Edit,
             // that item is the object taken from the current list.

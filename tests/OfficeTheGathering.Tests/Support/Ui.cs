@@ -23,8 +23,9 @@ internal sealed class Ui : IDisposable
         return this;
     }
 
-    /// <summary>Waits until the screen shows the text, in any view or title.</summary>
-    public Ui Expect(string text) => Then("vedere " + text, top => Find<View>(top, o => o.Text.Contains(text) || o.Title.Contains(text)) is not null);
+    /// <summary>Waits until the screen shows the text, in any view, title or list row.</summary>
+    public Ui Expect(string text) => Then("vedere " + text, top => Find<View>(top, o => o.Text.Contains(text) || o.Title.Contains(text)
+        || o is ListView { Source: { } rows } && rows.ToList().Cast<object>().Any(row => row.ToString()!.Contains(text))) is not null);
 
     /// <summary>Focuses the button and presses Enter on it.</summary>
     public Ui Press(string buttonText) => Then("premere " + buttonText, top =>
@@ -47,10 +48,23 @@ internal sealed class Ui : IDisposable
     public Ui Fill(string label, string text) => Then($"scrivere {text} in {label}", top =>
     {
         var views = All(top).ToList();
-        var labelIndex = views.FindIndex(o => o is Label && o.Text == label);
+        var labelIndex = views.FindIndex(o => o is Label && o.Text.StartsWith(label));
         if (views.Skip(labelIndex + 1).OfType<TextField>().FirstOrDefault() is not { } field || labelIndex < 0)
             return false;
         field.Text = text;
+        return true;
+    });
+
+    /// <summary>Moves the list or table on top to the row and leaves it focused.</summary>
+    public Ui SelectRow<TView>(Func<TView, int> row) where TView : View => Then("scegliere una riga", top =>
+    {
+        if (Find<TView>(top, _ => true) is not { } view)
+            return false;
+        view.SetFocus();
+        var injector = App.GetInputInjector();
+        injector.InjectKey(Terminal.Gui.Input.Key.Home);
+        for (var i = row(view); i > 0; i--)
+            injector.InjectKey(Terminal.Gui.Input.Key.CursorDown);
         return true;
     });
 
@@ -78,7 +92,7 @@ internal sealed class Ui : IDisposable
     public static IEnumerable<View> All(View root)
     {
         yield return root;
-        foreach (var view in root.SubViews.SelectMany(All))
+        foreach (var view in root.SubViews.Concat(root.Padding?.View?.SubViews ?? []).SelectMany(All))
             yield return view;
     }
 
