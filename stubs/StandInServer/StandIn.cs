@@ -75,6 +75,7 @@ public static class StandIn
         {
             var deviceCode = NewToken();
             var userCode = RandomNumberGenerator.GetString("BCDFGHJKLMNPQRSTVWXZ", 8);
+            // Pending logins are not written to the data file, so Read's lock is enough.
             store.Read(d => d.DeviceGrants[deviceCode] = new DeviceGrant(userCode, DateTimeOffset.UtcNow.AddSeconds(DeviceCodeLifetimeSeconds)));
             var verificationUri = Issuer(request) + "/device";
             return Results.Json(new

@@ -88,7 +88,11 @@ public class ScreenTests(StandInFixture server)
 
         using var ui = new Ui();
         ui.Press(MenuArt.Render("Perk Types"))
-            .Press("Nuovo").Fill("Nome", "Delega").Then("Copia a caso", top => (Ui.Find<OptionSelector>(top, _ => true)!.Value = 2) == 2).Press("OK")
+            .Press("Nuovo").Fill("Nome", "Delega").Then("Copia a caso", top =>
+            {
+                Ui.Find<OptionSelector>(top, _ => true)!.Value = 2;
+                return true;
+            }).Press("OK")
             .Then("salvato", _ => Admin.PerkTypes.GetAllAsync().Result.Any(o => o.DisplayName == "Delega" && o.ActionOnQueue == 2))
             .Press("< Indietro")
             .Press(MenuArt.Render("Impostazioni"))
