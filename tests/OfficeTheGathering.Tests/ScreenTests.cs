@@ -69,10 +69,10 @@ public class ScreenTests(StandInFixture server)
             .Press("Nuovo").Fill("Nome", "Stampante inceppata").Fill("Esperienza", "4").Fill("Quantità", "2").Press("OK")
             .Then("creato", _ => Row("Stampante inceppata") is { Experience: 4, Quantity: 2 })
             .SelectRow<TableView>(_ => IndexOf("Stampante inceppata"))
-            .Press("Modifica").Fill("Nome", "Stampante ferma").Press("OK")
+            .Press("Modifica").Fill("Nome", "Stampante ferma").Send(Key.Enter)
             .Then("modificato", _ => Row("Stampante ferma") is { Experience: 4 } && Row("Stampante inceppata") is null)
-            .Press("Nuovo").Fill("Nome", "Fax").Fill("Esperienza", "molta").Press("OK")
-            .Expect("Valore non valido per 'Esperienza'").Press("Annulla")
+            .Press("Nuovo").Fill("Nome", "Fax").Fill("Esperienza", "molta").Send(Key.Enter)
+            .Expect("Valore non valido per 'Esperienza'").Fill("Esperienza", "1").Fill("Quantità", "1").Press("Annulla")
             .SelectRow<TableView>(_ => IndexOf("Stampante ferma"))
             .Press("Elimina").Press("Sì")
             .Then("eliminato", _ => Row("Stampante ferma") is null)
@@ -112,11 +112,10 @@ public class ScreenTests(StandInFixture server)
         var before = Games().Count();
 
         using var ui = new Ui();
-        var created = ui.Press("Crea").Expect("Errore: il nome della partita è obbligatorio.")
+        var created = ui.Fill("Nome partita", "").Send(Key.Enter).Expect("Errore: il nome della partita è obbligatorio.")
             .Then("nessuna partita", _ => Games().Count() == before)
-            .Fill("Nome partita", "Chiusura di bilancio")
             .SelectRow<ListView>(list => list.Source!.ToList().Cast<object>().ToList().FindIndex(o => o.ToString()!.StartsWith("Bruno")))
-            .Send(Key.Space).Press("Crea")
+            .Send(Key.Space).Fill("Nome partita", "Chiusura di bilancio").Send(Key.Enter)
             .Run(app => NewGameWindow.Show(app, Admin.Users, Admin.Games, Admin.User, CancellationToken.None));
 
         Assert.True(created);

@@ -125,6 +125,12 @@ internal static class NewGameWindow
 
         dialog.AddButton(createButton);
         dialog.AddButton(cancelButton);
+        // AddButton makes the last button added (Annulla) the default, and a Dialog closes on an
+        // Enter that a field leaves unhandled: Crea stays the default and takes the fields' Enter.
+        cancelButton.IsDefault = false;
+        createButton.IsDefault = true;
+        foreach (var field in new View[] { nameField, playersList })
+            field.Accepting += (_, e) => { e.Handled = true; createButton.InvokeCommand(Command.Accept); };
 
         app.Run(dialog);
         dialog.Dispose();

@@ -281,6 +281,12 @@ internal sealed class TableManagementWindow<T> where T : class, new()
 
         dialog.AddButton(okButton);
         dialog.AddButton(cancelButton);
+        // AddButton makes the last button added (Annulla) the default, and a Dialog closes on an
+        // Enter that a field leaves unhandled: OK stays the default and takes the fields' Enter.
+        cancelButton.IsDefault = false;
+        okButton.IsDefault = true;
+        foreach (var (_, editor) in editors)
+            editor.Accepting += (_, e) => { e.Handled = true; okButton.InvokeCommand(Command.Accept); };
 
         // rendering...
         _app.Run(dialog);

@@ -44,7 +44,7 @@ internal sealed class Ui : IDisposable
         return true;
     });
 
-    /// <summary>Types into the text field that follows the label.</summary>
+    /// <summary>Types into the text field that follows the label and leaves it focused.</summary>
     public Ui Fill(string label, string text) => Then($"scrivere {text} in {label}", top =>
     {
         var views = All(top).ToList();
@@ -52,6 +52,7 @@ internal sealed class Ui : IDisposable
         if (views.Skip(labelIndex + 1).OfType<TextField>().FirstOrDefault() is not { } field || labelIndex < 0)
             return false;
         field.Text = text;
+        field.SetFocus();
         return true;
     });
 
