@@ -1,4 +1,6 @@
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -27,6 +29,35 @@ public class SharedLibraryTests
 
         using var file = new FileStream(Path.Combine(AppContext.BaseDirectory, "logs", "app.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         Assert.Contains("INFO  Tests " + line, new StreamReader(file).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task NLogFlushSendsTheApplicationInsightsTraceAtOnce()
+    {
+        var received = new ConcurrentQueue<string>();
+        var web = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        web.MapPost("/v2.1/track", async (HttpRequest request) =>
+        {
+            var body = request.Headers.ContentEncoding == "gzip" ? new GZipStream(request.Body, CompressionMode.Decompress) : request.Body;
+            received.Enqueue(await new StreamReader(body).ReadToEndAsync());
+            return Results.Ok();
+        });
+        await web.StartAsync();
+        try
+        {
+            var message = "Partita creata " + Guid.NewGuid();
+            new NLogBuilder().WithApplicationName("Tests")
+                .WithApplicationInsights($"InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint={web.Urls.First()}/", LogLevel.Info).Build();
+            LogManager.GetLogger("Tests").Info(message);
+            LogManager.Flush();
+
+            Assert.Contains(received, o => o.Contains(message));
+        }
+        finally
+        {
+            LogManager.Shutdown();
+            await web.DisposeAsync();
+        }
     }
 
     [Fact]

@@ -25,6 +25,11 @@ public sealed class AzureInsightsLogger : AsyncTaskTarget
         _telemetryClient.Context.Cloud.RoleInstance = Environment.MachineName;
     }
 
+    // Once NLog's queue is written, the client sends what it still holds, so the last seconds
+    // before exit are not lost.
+    protected override void FlushAsync(NLog.Common.AsyncContinuation asyncContinuation) =>
+        base.FlushAsync(error => { _telemetryClient?.Flush(); asyncContinuation(error); });
+
     protected override async Task WriteAsyncTask(NLog.LogEventInfo logEvent, CancellationToken cancellationToken)
     {
         if (_telemetryClient is null) return;
