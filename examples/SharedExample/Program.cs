@@ -27,7 +27,7 @@ switch (args.FirstOrDefault())
         break;
 
     case "update" when args.Length == 3:
-        var update = await new ExampleUpdateChecker(args[1], decimal.Parse(args[2])).CheckAsync();
+        var update = await new ExampleUpdateChecker(args[1], decimal.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture)).CheckAsync();
         Console.WriteLine(update is null
             ? "Nessun aggiornamento."
             : $"Aggiornamento disponibile: {update.DisplayName} {update.Version} {update.PackageUri}");

@@ -38,7 +38,7 @@ internal static class ProtectedData
 
     private static byte[] LoadOrCreateKey()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "ProtectedData", "user.key");
         if (File.Exists(path))
             return File.ReadAllBytes(path);

@@ -1,6 +1,7 @@
 using System.Text;
 using OfficeTheGathering.Console.Auth;
 using OfficeTheGathering.Console.UI;
+using OfficeTheGathering.Tests.Support;
 using Xunit;
 
 namespace OfficeTheGathering.Tests;
@@ -23,7 +24,7 @@ public class ConsoleTests
         var loaded = TokenCache.Load()!;
         Assert.Equal(("accesso", "rinnovo", token.ExpiresAt), (loaded.AccessToken, loaded.RefreshToken, loaded.ExpiresAt));
 
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OfficeTheGathering", "auth.dat");
+        var file = Path.Combine(TestFolders.Root, "local", "OfficeTheGathering", "auth.dat");
         var bytes = File.ReadAllBytes(file);
         Assert.DoesNotContain("accesso", Encoding.UTF8.GetString(bytes));
         bytes[^1] ^= 0xFF;

@@ -3,6 +3,7 @@ using OfficeTheGathering.Console.Auth;
 using OfficeTheGathering.Console.UI;
 using OfficeTheGathering.Tests.Support;
 using Terminal.Gui.Input;
+using Terminal.Gui.Testing;
 using Terminal.Gui.Views;
 using Xunit;
 
@@ -85,6 +86,9 @@ public class ScreenTests(StandInFixture server)
     public void PerkTypesSaveTheQueueActionAndSettingsSaveAndClearTheExpiration()
     {
         Setting? Row(string key) => Admin.Settings.GetAllAsync().Result.SingleOrDefault(o => o.Key == key);
+        // Saved elsewhere with an offset that isn't this machine's: an unchanged expiration keeps its instant.
+        var quarterEnd = new DateTimeOffset(2027, 3, 31, 18, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2027, 3, 31)) + TimeSpan.FromHours(2));
+        Admin.Settings.CreateAsync(new Setting { Key = "trimestre", StoredValue = "marzo", Expiration = quarterEnd }).Wait();
 
         using var ui = new Ui();
         ui.Press(MenuArt.Render("Perk Types"))
@@ -96,6 +100,9 @@ public class ScreenTests(StandInFixture server)
             .Then("salvato", _ => Admin.PerkTypes.GetAllAsync().Result.Any(o => o.DisplayName == "Delega" && o.ActionOnQueue == 2))
             .Press("< Indietro")
             .Press(MenuArt.Render("Impostazioni"))
+            .SelectRow<TableView>(_ => Admin.Settings.GetAllAsync().Result.ToList().FindIndex(o => o.Key == "trimestre"))
+            .Press("Modifica").Fill("Valore", "aprile").Press("OK")
+            .Then("stessa scadenza", _ => Row("trimestre") is { StoredValue: "aprile" } row && row.Expiration == quarterEnd)
             .Press("Nuovo").Fill("Chiave", "chiusura").Fill("Valore", "venerdì").Fill("Scadenza", "2027-01-29 18:00").Press("OK")
             .Then("scadenza", _ => Row("chiusura")?.Expiration == new DateTimeOffset(new DateTime(2027, 1, 29, 18, 0, 0)))
             .SelectRow<TableView>(_ => Admin.Settings.GetAllAsync().Result.ToList().FindIndex(o => o.Key == "chiusura"))
@@ -137,6 +144,7 @@ public class ScreenTests(StandInFixture server)
             return $"E:{me.Stamina:000} | N:{me.Boredom:000} | R:{me.Aggravation:000} | X:{me.Experience:000} |";
         }
 
+        var played = DateTime.MaxValue;
         using var ui = new Ui();
         ui.Expect("Inventario — in corso, turno 1")
             .SelectRow<ListView>(list => list.Source!.ToList().Cast<object>().ToList().FindIndex(o => o.ToString()!.StartsWith("Inventario")))
@@ -146,7 +154,16 @@ public class ScreenTests(StandInFixture server)
             .Press("+").Press("Fine turno")
             .Expect("— Turno 1 (tu) —").Expect($"Hai usato \"{perk}\"")
             .Expect("Le tue carte — turno 2/40").Then("statistiche nuove", top => Ui.Find<Label>(top, o => o.Text.StartsWith(Stats())) is not null)
-            .Then("Bruno gioca", _ => server.Player.Games.PlayCurrentTurnAsync(new PlayTurnParameters { GameUserId = other.Id }) is not null)
+            .Then("aprire Tutti i perk", top =>
+            {
+                // The dialog runs inside the button's handler: the key is only queued, so the loop takes it as a typed one.
+                Ui.Find<Button>(top, o => o.Text == "?")!.SetFocus();
+                ui.App.GetInputInjector().InjectKey(Key.Enter, new InputInjectionOptions { Mode = InputInjectionMode.Pipeline, AutoProcess = false });
+                return true;
+            }).Expect("Tutti i perk")
+            .Then("Bruno gioca", _ => { played = DateTime.UtcNow; return server.Player.Games.PlayCurrentTurnAsync(new PlayTurnParameters { GameUserId = other.Id }) is not null; })
+            .Then("il suo turno arriva", _ => DateTime.UtcNow - played > TimeSpan.FromSeconds(1))
+            .Then("Tutti i perk resta aperto", top => top.Title == "Tutti i perk").Press("OK")
             .Expect("— Turno 1 — Bruno —")
             .Press("< Indietro").Expect("Inventario — in corso, turno 2").Send(Key.Esc)
             .Run(app => GamesListWindow.Show(app, Admin.Users, Admin.Games, Admin.PerkTypes, Admin.Hub, Admin.User, CancellationToken.None));

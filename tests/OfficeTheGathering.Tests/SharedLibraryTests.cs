@@ -45,13 +45,13 @@ public class SharedLibraryTests
         await web.StartAsync();
         try
         {
-            var message = "Partita creata " + Guid.NewGuid();
+            var id = Guid.NewGuid();
             new NLogBuilder().WithApplicationName("Tests")
                 .WithApplicationInsights($"InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint={web.Urls.First()}/", LogLevel.Info).Build();
-            LogManager.GetLogger("Tests").Info(message);
+            LogManager.GetLogger("Tests").Info("Partita {0} creata", id);
             LogManager.Flush();
 
-            Assert.Contains(received, o => o.Contains(message));
+            Assert.Contains(received, o => o.Contains($"Partita {id} creata"));
         }
         finally
         {
@@ -93,7 +93,8 @@ public class SharedLibraryTests
         await web.StartAsync();
         var address = web.Urls.First();
         var previousCulture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        // A comma-decimal culture: the manifest's "1.5" still reads as 1.5.
+        CultureInfo.CurrentCulture = new CultureInfo("it-IT");
         try
         {
             var update = await new UpdateChecker(address + "/manifest.json", 1.2m).CheckAsync();
@@ -128,6 +129,17 @@ public class SharedLibraryTests
 
         using var resized = new MagickImage(output.ToArray());
         Assert.Equal((100u, 50u, MagickFormat.Jpeg), (resized.Width, resized.Height, resized.Format));
+
+        // Over a larger file, each overload that takes a path leaves the JPEG alone in it.
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path + ".png", input.ToArray());
+        foreach (var resize in new Action[] { () => ImageHelper.ResizeAndSaveAsJpg(path + ".png", path, 100),
+            () => ImageHelper.ResizeAndSaveAsJpg(new MemoryStream(input.ToArray()), path, 100), () => ImageHelper.ResizeAndSaveAsJpg(input.ToArray(), path, 100) })
+        {
+            File.WriteAllBytes(path, new byte[100_000]);
+            resize();
+            Assert.Equal(output.ToArray(), File.ReadAllBytes(path));
+        }
     }
 
     [Fact]
@@ -146,6 +158,8 @@ public class SharedLibraryTests
             Assert.Equal("menu.assente", LocalizeHelper.Localize(files, "menu.assente"));
             CultureInfo.CurrentUICulture = new CultureInfo("de-DE");
             Assert.Equal("Ciao Ada", LocalizeHelper.Localize(files, "menu.saluto", new { nome = "Ada" }));
+            var others = new Dictionary<string, JsonNode> { ["it"] = JsonNode.Parse("""{ "menu": { "saluto": "Salve {{nome}}" } }""")! };
+            Assert.Equal("Salve Ada", LocalizeHelper.Localize(others, "menu.saluto", new { nome = "Ada" }));
         }
         finally
         {

@@ -274,7 +274,7 @@ internal sealed class CachedToken
 internal sealed class TokenCache
 {
 	private static readonly string FilePath = Path.Combine(
-	Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+	Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
 	"OfficeTheGathering", "auth.dat");
 
     public static CachedToken? Load()

@@ -520,6 +520,8 @@ internal static class GameWindow
 
                     // The log list and the window belong to the UI thread. A reload is requested
                     // even when no entry could be built, so the screen still shows the new state.
+                    // The stop names this window: a dialog open on top of it stays open, and the
+                    // reload follows once it is closed.
                     app.Invoke(() =>
                     {
                         if (logEntry is not null)
@@ -527,7 +529,7 @@ internal static class GameWindow
                             log.Add(logEntry);
                         }
 
-                        app.RequestStop();
+                        app.RequestStop(window);
                     });
                 });
             }

@@ -119,7 +119,8 @@ internal static class TablesMenuWindow
     /// A setting with no expiration shows an empty cell. Clearing the field, or leaving only
     /// whitespace, sets Expiration back to null. Parsing uses the invariant culture, so the shown
     /// format reads the same on any machine locale. When the text has no offset,
-    /// DateTimeOffset.Parse applies the local one.
+    /// DateTimeOffset.Parse applies the local one, so the expiration is shown in local time: an
+    /// unchanged text keeps the stored instant whatever offset it was saved with.
     /// </summary>
     private static void ShowSettings(IApplication app, SettingsClient client, CancellationToken cancellationToken) =>
         TableManagementWindow<Setting>.Show(
@@ -131,13 +132,13 @@ internal static class TablesMenuWindow
             [
                 ("Chiave", o => o.Key),
                 ("Valore", o => o.StoredValue ?? string.Empty),
-                ("Scadenza", o => o.Expiration?.ToString(ExpirationFormat) ?? string.Empty),
+                ("Scadenza", o => o.Expiration?.ToLocalTime().ToString(ExpirationFormat) ?? string.Empty),
             ],
             fields:
             [
                 new FieldEditor<Setting>("Chiave", o => o.Key, (o, v) => o.Key = v),
                 new FieldEditor<Setting>("Valore", o => o.StoredValue, (o, v) => o.StoredValue = v),
-                new FieldEditor<Setting>("Scadenza (yyyy-MM-dd HH:mm, vuoto = nessuna)", o => o.Expiration?.ToString(ExpirationFormat) ?? string.Empty, (o, v) => o.Expiration = string.IsNullOrWhiteSpace(v) ? null : DateTimeOffset.Parse(v, CultureInfo.InvariantCulture)),
+                new FieldEditor<Setting>("Scadenza (yyyy-MM-dd HH:mm, vuoto = nessuna)", o => o.Expiration?.ToLocalTime().ToString(ExpirationFormat) ?? string.Empty, (o, v) => o.Expiration = string.IsNullOrWhiteSpace(v) ? null : DateTimeOffset.Parse(v, CultureInfo.InvariantCulture)),
             ],
             operations: new CrudOperations<Setting>(client.GetAllAsync, client.CreateAsync, client.UpdateAsync, client.DeleteAsync),
             cancellationToken: cancellationToken);

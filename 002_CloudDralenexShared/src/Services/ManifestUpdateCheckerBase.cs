@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using Cloud.Dralenex.Shared.Models;
@@ -79,9 +80,9 @@ public abstract class ManifestUpdateCheckerBase
         }
 
         var _remoteVersion = _manifest.Version;
-        // Throws if the manifest has no Version or it is not a decimal. Parsing uses the current
-        // culture, so "1.5" and "1,5" read differently per locale.
-        var _latestVersion = decimal.Parse(_remoteVersion!);
+        // Throws if the manifest has no Version or it is not a decimal. Parsing uses the invariant
+        // culture, so "1.5" reads the same on every locale.
+        var _latestVersion = decimal.Parse(_remoteVersion!, CultureInfo.InvariantCulture);
 
         // Decimal comparison, so "1.10" equals "1.1" and is lower than "1.2"; only a strictly
         // higher remote version counts as an update.

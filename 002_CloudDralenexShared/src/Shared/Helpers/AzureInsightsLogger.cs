@@ -70,7 +70,7 @@ public sealed class AzureInsightsLogger : AsyncTaskTarget
             }
             else
             {
-                _telemetryClient.TrackTrace(logEvent.Message, level, properties);
+                _telemetryClient.TrackTrace(logEvent.FormattedMessage, level, properties);
             }
 
         }, cancellationToken);

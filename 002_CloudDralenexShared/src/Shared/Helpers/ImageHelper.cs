@@ -29,9 +29,8 @@ public static class ImageHelper
             outputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, outputPath);
         
         using var _inputFile = File.OpenRead(inputPath);
-        // OpenWrite does not truncate; writing over a larger existing file leaves its trailing
-        // bytes after the new JPEG.
-        using var _outputFile = File.OpenWrite(outputPath);
+        // Create truncates an existing file, so nothing of a larger old file stays after the JPEG.
+        using var _outputFile = File.Create(outputPath);
         ResizeAndSaveAsJpg(_inputFile, _outputFile, maxSize);
     }
     public static void ResizeAndSaveAsJpg(Stream input, string outputPath, uint maxSize)
@@ -39,7 +38,7 @@ public static class ImageHelper
         if (!Path.IsPathFullyQualified(outputPath))
             outputPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, outputPath);
 
-        using var _outputFile = File.OpenWrite(outputPath);
+        using var _outputFile = File.Create(outputPath);
         ResizeAndSaveAsJpg(input, _outputFile, maxSize);
     }
     public static void ResizeAndSaveAsJpg(byte[] input, string outputPath, uint maxSize)
@@ -49,7 +48,7 @@ public static class ImageHelper
 
         using var _memoryStream = new MemoryStream(input);
         
-        using var _outputFile = File.OpenWrite(outputPath);
+        using var _outputFile = File.Create(outputPath);
         ResizeAndSaveAsJpg(_memoryStream, _outputFile, maxSize);
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using HandlebarsDotNet;
 
@@ -10,7 +11,8 @@ namespace Cloud.Dralenex.Shared.Shared.Helpers;
 /// </summary>
 public static class LocalizeHelper
 {
-    private static readonly ConcurrentDictionary<string, HandlebarsTemplate<object, object>> _templateCache = new();
+    // One template cache for each dictionary of language files, so a dictionary never gets another's text.
+    private static readonly ConditionalWeakTable<Dictionary<string, JsonNode>, ConcurrentDictionary<string, HandlebarsTemplate<object, object>>> _templateCaches = new();
 
     private static readonly Dictionary<string, JsonNode> _languageFiles = [];
 
@@ -46,8 +48,8 @@ public static class LocalizeHelper
         {
             var _language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLower();
 
-            // The cache is keyed by language and key only, so the overload taking its own
-            // dictionary shares entries with the default one.
+            // Within the dictionary's own cache, a template is keyed by language and key.
+            var _templateCache = _templateCaches.GetValue(_languageFiles, _ => new());
             var _templateKey = $"{_language}.{resourceKey}";
             if (_templateCache.ContainsKey(_templateKey))
             {

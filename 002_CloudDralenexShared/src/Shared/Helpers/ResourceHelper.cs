@@ -39,8 +39,8 @@ public static class ResourceHelper
     }
     public static byte[] GetEmbeddedBinaryResource(string fullyQualifiedName, Assembly? assembly = default)
     {
-        // A missing resource returns null here and the next line throws NullReferenceException.
-        var _stream = EmbeddedStreamResource(fullyQualifiedName, assembly);
+        // A missing resource returns null here and the copy below throws NullReferenceException.
+        using var _stream = EmbeddedStreamResource(fullyQualifiedName, assembly);
         using var _memoryStream = new MemoryStream();
         _stream.CopyTo(_memoryStream);
         return _memoryStream.ToArray();
