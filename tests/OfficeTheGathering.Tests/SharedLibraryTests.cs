@@ -51,7 +51,9 @@ public class SharedLibraryTests
             LogManager.GetLogger("Tests").Info("Partita {0} creata", id);
             LogManager.Flush();
 
-            Assert.Contains(received, o => o.Contains($"Partita {id} creata"));
+            // The SDK's flush returns once its batch is taken, so the send may land a moment later;
+            // unflushed, the trace would wait for the next batch, 5 s on.
+            Assert.True(SpinWait.SpinUntil(() => received.Any(o => o.Contains($"Partita {id} creata")), TimeSpan.FromSeconds(2)));
         }
         finally
         {
