@@ -23,7 +23,7 @@ internal static class MenuScreen
             Width = Dim.Percent(50),
             Height = Dim.Fill(),
             TextAlignment = Alignment.Center,
-            Text = "\r\n.---------------------------------.\r\n|  .---------------------------.  |\r\n|[]|                           |[]|\r\n|  |     ╭─╮╭─╴╭─╴╷╭─╴╭─╴      |  |\r\n|  |     │ │├╴ ├╴ ││  ├╴       |  |\r\n|  |     ╰─╯╵  ╵  ╵╰─╴╰─╴      |  |\r\n|  |                           |  |\r\n|  |      the gathering        |  |\r\n|  |                           |  |\r\n|  |                           |  |\r\n|  |                           |  |\r\n|  `---------------------------'  |\r\n|      __________________ _____   |\r\n|     |   ___            |     |  |\r\n|     |  |   |           |     |  |\r\n|     |  |   |           |     |  |\r\n|     |  |   |           |     |  |\r\n|     |  |___|           |     |  |\r\n\\_____|__________________|_____|__|\r\n"
+            Text = AsciiArt.Banner
         };
         // The decoration takes the left half of the area, and the menu items take the rest to its
         // right.
