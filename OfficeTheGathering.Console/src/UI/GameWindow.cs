@@ -413,7 +413,7 @@ internal static class GameWindow
 
             // Entries already shown are joined newest first, so the latest event sits at the top
             // of the log. With log [A, B, C] and shownLogCount 2, the text is "B\nA".
-            var oldLogText = shownLogCount == 0 ? null : string.Join("\n", log.Take(shownLogCount).Reverse());
+            var oldLogText = shownLogCount == 0 ? null : string.Join(LogEntrySeparator, log.Take(shownLogCount).Reverse());
             // Only entries added since the last completed animation are typed out. Everything
             // older appears at once.
             var pendingEntries = log.Skip(shownLogCount).ToList();
@@ -731,12 +731,12 @@ internal static class GameWindow
                 var typedSoFar = string.Concat(currentTokens.Take(tokenPos));
                 // Entries that are already complete are stacked newest first under the one being
                 // typed, and older log text goes below all of them.
-                var previousEntries = string.Join("\n", pendingEntries.Take(entryIndex).ToList().AsEnumerable().Reverse());
+                var previousEntries = string.Join(LogEntrySeparator, pendingEntries.Take(entryIndex).Reverse());
                 // Empty parts are filtered out, so no blank lines appear before the first word or
                 // when there is no old text.
-                var animatedAbove = string.Join("\n", new[] { typedSoFar, previousEntries }.Where(o => !string.IsNullOrEmpty(o)));
+                var animatedAbove = string.Join(LogEntrySeparator, new[] { typedSoFar, previousEntries }.Where(o => !string.IsNullOrEmpty(o)));
 
-                logView.Text = string.Join("\n", new[] { animatedAbove, oldLogText }.Where(o => !string.IsNullOrEmpty(o)));
+                logView.Text = string.Join(LogEntrySeparator, new[] { animatedAbove, oldLogText }.Where(o => !string.IsNullOrEmpty(o)));
             }
             else
             {
