@@ -228,7 +228,6 @@ internal sealed class TableManagementWindow<T> where T : class, new()
         var errorLabel = new Label { X = 1, Y = Pos.Bottom(last!) + 1, Width = Dim.Fill(2), Text = string.Empty };
         dialog.Add(errorLabel);
 
-        var saved = false;
         var okButton = new Button { Text = "OK", IsDefault = true };
         okButton.Accepting += (_, e) =>
         {
@@ -265,7 +264,6 @@ internal sealed class TableManagementWindow<T> where T : class, new()
                 if (isNew) _operations.Create(item, _cancellationToken).GetAwaiter().GetResult();
                 else       _operations.Update(_id(item), item, _cancellationToken).GetAwaiter().GetResult();
 
-                saved = true;
                 _app.RequestStop();
             }
             catch (Exception lastError)
@@ -292,7 +290,7 @@ internal sealed class TableManagementWindow<T> where T : class, new()
         _app.Run(dialog);
         dialog.Dispose();
 
-        return saved ? null : null;
+        return null;
     }
 
     private string? ConfirmAndDelete(T item)
